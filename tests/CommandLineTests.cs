@@ -1,0 +1,100 @@
+using System.IO;
+using Xunit;
+
+namespace Elderio.Tests {
+    /// <summary>The switches of Program.Main, run with mono on a copy of the exe in an install folder.</summary>
+    public class CommandLineTests : Harness {
+        private string ImportedGame(bool browser) {
+            string install = InstallFolder(browser);
+            GameContent.Import(SteamGame(RegisterSteam()), install);
+            return install;
+        }
+
+        [Fact]
+        public void SelfTestPasses() {
+            Assert.Equal(0, Run(InstallFolder(false), "--self-test"));
+        }
+
+        [Fact]
+        public void CheckGameAcceptsOnlyACompleteSupportedGame() {
+            string install = InstallFolder(false);
+            Assert.Equal(0, Run(install, "--check-game", SteamGame(Path.Combine(Stubs, "steam"))));
+            Assert.Equal(2, Run(install, "--check-game", install));
+        }
+
+        [Fact]
+        public void GameClosedIsThreeWhileHlRuns() {
+            string install = InstallFolder(false);
+            Assert.Equal(0, Run(install, "--game-closed"));
+            StartGame();
+            Assert.Equal(3, Run(install, "--game-closed"));
+        }
+
+        [Fact]
+        public void ImportGameCopiesTheGameOnceAndLogsAFailure() {
+            string install = InstallFolder(false), source = SteamGame(RegisterSteam());
+            Assert.Equal(0, Run(install, "--import-game", source));
+            Assert.True(GameContent.Complete(Path.Combine(install, "Game")));
+            Assert.True(File.Exists(Path.Combine(install, "game-install.json")));
+            Assert.Equal(3, Run(install, "--import-game", source));
+            Assert.Contains("already contains a game", File.ReadAllText(Path.Combine(install, "game-import.log")));
+        }
+
+        [Fact]
+        public void InstallBrowserSwapsTheBrowserInAndWritesTheLiveMenu() {
+            string install = ImportedGame(true), servers = Path.Combine(install, "Game", "platform", "servers");
+            string original = File.ReadAllText(Path.Combine(servers, "ServerBrowser.dll"));
+            Assert.Equal(0, Run(install, "--install-browser"));
+            Assert.Equal(File.ReadAllText(Path.Combine(Stubs, "ElderioBrowser.dll")), File.ReadAllText(Path.Combine(servers, "ServerBrowser.dll")));
+            Assert.Equal(original, File.ReadAllText(Path.Combine(servers, "ServerBrowser.elderio-original.dll")));
+            Assert.True(File.Exists(Path.Combine(install, "native-browser.json")));
+            string menu = File.ReadAllText(Path.Combine(install, "Game", "cstrike", "resource", "GameMenu.res"));
+            Assert.Contains("OpenServerBrowser", menu);
+            Assert.DoesNotContain("engine connect", menu);
+
+            string empty = InstallFolder(true);
+            Assert.Equal(3, Run(empty, "--install-browser"));
+            Assert.True(File.Exists(Path.Combine(empty, "game-import.log")));
+        }
+
+        [Fact]
+        public void FindGameWritesTheGameFoundOrNothing() {
+            string install = InstallFolder(false), found = Path.Combine(install, "found.txt");
+            Assert.Equal(0, Run(install, "--find-game", found));
+            Assert.Equal("", File.ReadAllText(found));
+            string steam = RegisterSteam();
+            Assert.Equal(0, Run(install, "--find-game", found));
+            Assert.Equal(SteamGame(steam), File.ReadAllText(found));
+        }
+
+        [Fact]
+        public void RemoveGameUndoesTheImportUnlessTheGameRuns() {
+            string install = ImportedGame(true);
+            Assert.Equal(0, Run(install, "--install-browser"));
+            StartGame();
+            Assert.Equal(3, Run(install, "--remove-game"));
+            RunningGame.Kill();
+            RunningGame.WaitForExit();
+            Assert.Equal(0, Run(install, "--remove-game"));
+            Assert.False(Directory.Exists(Path.Combine(install, "Game")));
+            Assert.False(File.Exists(Path.Combine(install, "game-install.json")));
+            Assert.False(File.Exists(Path.Combine(install, "native-browser.json")));
+        }
+
+        [Fact]
+        public void RestoreMenuPutsTheOriginalBackAndFailsWhileTheGameRuns() {
+            string install = InstallFolder(false), game = SteamGame(RegisterSteam());
+            string menu = Path.Combine(game, "cstrike", "resource", "GameMenu.res");
+            Directory.CreateDirectory(Path.GetDirectoryName(menu));
+            File.WriteAllText(menu, "original");
+            NetworkMenu.Install(game, new Server[0]);
+            StartGame();
+            Assert.Equal(1, Run(install, "--restore-menu"));
+            RunningGame.Kill();
+            RunningGame.WaitForExit();
+            Assert.Equal(0, Run(install, "--restore-menu"));
+            Assert.Equal("original", File.ReadAllText(menu));
+            Assert.False(NetworkMenu.IsInstalled(game));
+        }
+    }
+}
