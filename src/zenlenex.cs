@@ -200,7 +200,7 @@ namespace Elderio
         {
             // Page numbers below 1 become 1. The search text must not be null and is trimmed and
             // escaped.
-            var address = SiteOrigin + "?view=api&page=" + Math.Max(1, page) + "&q=" + Uri.EscapeDataString(search.Trim());
+            var address = (Environment.GetEnvironmentVariable("ELDERIO_SITE_ORIGIN") ?? SiteOrigin) + "?view=api&page=" + Math.Max(1, page) + "&q=" + Uri.EscapeDataString(search.Trim());
             if (boosted) address += "&boosted=1";
             var serializer = new JavaScriptSerializer { MaxJsonLength = 262144 };
             var catalogue = serializer.Deserialize<Catalogue>(await client.GetStringAsync(address));

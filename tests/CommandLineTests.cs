@@ -96,5 +96,28 @@ namespace Elderio.Tests {
             Assert.Equal("original", File.ReadAllText(menu));
             Assert.False(NetworkMenu.IsInstalled(game));
         }
+    
+        [Fact]
+        public void PlayRefreshesTheMenuFromTheFeedThenStartsTheGame() {
+            string steam = RegisterSteam();
+            FeedServer feed = Serve(query => FeedServer.Catalogue(1, 1, Online("203.0.113.1", true)));
+            Assert.Equal(0, Run(InstallFolder(false), "--play"));
+            Assert.Equal(new[] { "/?view=api&page=1&q=&boosted=1" }, feed.Requests);
+            Assert.Contains("engine connect 203.0.113.1:27015", File.ReadAllText(Path.Combine(SteamGame(steam), "cstrike", "resource", "GameMenu.res")));
+            Assert.Equal("steam.exe -applaunch 10", LogLine(SteamLog(steam)));
+        }
+
+        [Fact]
+        public void CheckLiveNeedsAnOnlineServerWithAnAddressAndAMap() {
+            string install = InstallFolder(false);
+            Server offline = Online("203.0.113.1"), noMap = Online("203.0.113.2", false, ""), noAddress = Online("203.0.113.03");
+            offline.online = false;
+            FeedServer feed = Serve(query => FeedServer.Catalogue(1, 1, offline, noMap, noAddress));
+            Assert.Equal(2, Run(install, "--check-live"));
+            feed.Answer = query => FeedServer.Catalogue(1, 1, Online("203.0.113.4"));
+            Assert.Equal(0, Run(install, "--check-live"));
+            feed.Answer = query => null;
+            Assert.Equal(1, Run(install, "--check-live"));
+        }
     }
 }

@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -21,6 +22,7 @@ namespace Elderio.Tests {
         private readonly string root = Path.Combine(Path.GetTempPath(), "elderio-test-" + Guid.NewGuid().ToString("N"));
         private int folders;
         protected Process RunningGame;
+        private FeedServer feed;
 
         /// <summary>Each test starts with no Steam registered.</summary>
         protected Harness() { ForgetSteam(); }
@@ -48,6 +50,8 @@ namespace Elderio.Tests {
         protected string RegisterSteam() {
             string steam = Temp();
             CopyTree(Path.Combine(Stubs, "steam"), steam);
+            // What the stand-in logged when it was tried by hand is not this test's.
+            File.Delete(SteamLog(steam));
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Valve\Steam")) {
                 key.SetValue("SteamExe", Path.Combine(steam, "steam.exe"));
                 // Mono writes its registry to disk later unless asked; the exe run by a test reads it from there.
@@ -75,6 +79,18 @@ namespace Elderio.Tests {
                 Assert.True(process.WaitForExit(60000), "the exe did not exit");
                 return process.ExitCode;
             }
+        }
+
+        protected FeedServer Serve(Func<NameValueCollection, string> answer) { return feed = new FeedServer(answer); }
+
+        protected static Server Online(string ip, bool boosted = false, string map = "de_dust2") {
+            return new Server { name = "Server " + ip, ip = ip, port = 27015, map = map, players = 5, capacity = 32, online = true, boosted = boosted };
+        }
+
+        /// <summary>The line that a stand-in logged, once it has written it.</summary>
+        protected static string LogLine(string log) {
+            Until(() => File.Exists(log) && File.ReadAllText(log).EndsWith("\n"));
+            return File.ReadAllText(log).Trim();
         }
 
         /// <summary>"The game is running": a copy of sleep named hl.</summary>
@@ -117,6 +133,7 @@ namespace Elderio.Tests {
         }
 
         public virtual void Dispose() {
+            if (feed != null) { feed.Dispose(); }
             if (RunningGame != null && !RunningGame.HasExited) { RunningGame.Kill(); RunningGame.WaitForExit(); }
             ForgetSteam();
             if (Directory.Exists(root)) { Directory.Delete(root, true); }

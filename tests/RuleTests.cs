@@ -2,15 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Elderio.Tests {
     /// <summary>The rules that the jobs rest on, called in-process.</summary>
     public class RuleTests : Harness {
-        private static Server Boosted(string ip, string map = "de_dust2") {
-            return new Server { ip = ip, port = 27015, map = map, online = true, boosted = true };
-        }
-
         private static string Menu(string game) { return Path.Combine(game, "cstrike", "resource", "GameMenu.res"); }
 
         [Fact]
@@ -20,6 +17,20 @@ namespace Elderio.Tests {
             Assert.Null(new Server { ip = "::1", port = 27015 }.Address);
             Assert.Null(new Server { ip = "203.0.113.5", port = 0 }.Address);
             Assert.Null(new Server { ip = "203.0.113.5", port = 65536 }.Address);
+        }
+
+        [Fact]
+        public async Task FeedReadBuildsTheQueryAndRefusesOtherReplies() {
+            FeedServer feed = Serve(query => FeedServer.Catalogue(1, 1));
+            using (var client = Feed.CreateClient()) {
+                await Feed.Read(client, 0, "  de dust&x ", false);
+                await Feed.Read(client, 2, "", true);
+                Assert.Equal(new[] { "/?view=api&page=1&q=de%20dust%26x", "/?view=api&page=2&q=&boosted=1" }, feed.Requests);
+                feed.Answer = query => "{\"game\":\"valve\",\"servers\":[]}";
+                await Assert.ThrowsAsync<InvalidDataException>(() => Feed.Read(client, 1, "", false));
+                feed.Answer = query => "{\"game\":\"cstrike\"}";
+                await Assert.ThrowsAsync<InvalidDataException>(() => Feed.Read(client, 1, "", false));
+            }
         }
 
         [Fact]
@@ -54,9 +65,9 @@ namespace Elderio.Tests {
         public void RenderListsAtMostSixDistinctServersWithTheirLabels() {
             var servers = new[] {
                 new Server { ip = "203.0.113.1", port = 27015, map = "de_dust2\" \"x", online = false, boost_until = 1 },
-                Boosted("203.0.113.1"), Boosted("not an address"),
+                Online("203.0.113.1", true), Online("not an address", true),
                 new Server { ip = "203.0.113.2", port = 27015, map = "abcdefghijklmnopqrstuvwxyz", online = true },
-                Boosted("203.0.113.3"), Boosted("203.0.113.4"), Boosted("203.0.113.5"), Boosted("203.0.113.6"), Boosted("203.0.113.7")
+                Online("203.0.113.3", true), Online("203.0.113.4", true), Online("203.0.113.5", true), Online("203.0.113.6", true), Online("203.0.113.7", true)
             };
             string menu = NetworkMenu.Render(servers);
             Assert.Equal(6, Regex.Matches(menu, "engine connect").Count);
@@ -70,9 +81,9 @@ namespace Elderio.Tests {
         [Fact]
         public void MenuInstallAndRestoreKeepTheOriginal() {
             string game = SteamGame(RegisterSteam()), menu = Menu(game);
-            NetworkMenu.Install(game, new[] { Boosted("203.0.113.1") });
+            NetworkMenu.Install(game, new[] { Online("203.0.113.1", true) });
             Assert.Contains("203.0.113.1:27015", File.ReadAllText(menu));
-            NetworkMenu.Install(game, new[] { Boosted("203.0.113.2") });
+            NetworkMenu.Install(game, new[] { Online("203.0.113.2", true) });
             NetworkMenu.Restore(game);
             Assert.False(File.Exists(menu));
 
