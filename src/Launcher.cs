@@ -262,7 +262,7 @@ namespace Elderio {
                 }
             } catch (Exception error) when (error is IOException || error is UnauthorizedAccessException ||
                 error is HttpRequestException || error is TaskCanceledException || error is ArgumentException ||
-                error is InvalidOperationException) {
+                error is InvalidOperationException || error is InvalidDataException) {
                 if (showResult) {
                     MessageBox.Show(this, "تعذّر تحديث قائمة اللعبة. تحقّق من الاتصال وصلاحيات مجلد اللعبة. إذا عدّلت القائمة بنفسك فسيحافظ Elderio عليها.",
                         "Elderio");
@@ -296,7 +296,7 @@ namespace Elderio {
                 NetworkMenu.Restore(gameDirectory);
                 MessageBox.Show(this, "تمت استعادة قائمة اللعبة السابقة.", "Elderio");
             } catch (Exception error) when (error is IOException || error is UnauthorizedAccessException ||
-                error is InvalidOperationException) {
+                error is InvalidOperationException || error is InvalidDataException) {
                 MessageBox.Show(this, "تعذّرت الاستعادة التلقائية. احتُفظ بالملفات والنسخة الاحتياطية دون استبدال تعديلاتك.",
                     "Elderio");
             }

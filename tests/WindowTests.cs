@@ -103,6 +103,40 @@ namespace Elderio.Tests {
             }
         }
 
+        /// <summary>Presses the button and closes the message box that it shows, as the user would.</summary>
+        private static bool PressClosingMessageBox(Launcher launcher, Button button) {
+            bool shown = false;
+            using (var closer = new System.Windows.Forms.Timer { Interval = 100 }) {
+                closer.Tick += (sender, args) => {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form != launcher).ToArray()) {
+                        shown = true;
+                        box.Close();
+                    }
+                };
+                closer.Start();
+                button.PerformClick();
+            }
+            return shown;
+        }
+
+        [Fact]
+        public void RestoreKeepsAMenuChangedByHandAndSaysSo() {
+            string game = SteamGame(RegisterSteam()), menu = Path.Combine(game, "cstrike", "resource", "GameMenu.res");
+            Directory.CreateDirectory(Path.GetDirectoryName(menu));
+            File.WriteAllText(menu, "original");
+            NetworkMenu.Install(game, new Server[0]);
+            Serve(query => FeedServer.Catalogue(1, 1, Online("203.0.113.1", true)));
+            using (Launcher launcher = OpenWindow()) {
+                Until(() => File.ReadAllText(menu).Contains("203.0.113.1:27015"));
+                File.AppendAllText(menu, "edited");
+                string edited = File.ReadAllText(menu);
+                Assert.True(PressClosingMessageBox(launcher, Find<Button>(launcher, "استعادة قائمة اللعبة")));
+                Assert.True(launcher.Visible);
+                Assert.Equal(edited, File.ReadAllText(menu));
+                Assert.Equal("original", File.ReadAllText(menu + ".elderio-original"));
+            }
+        }
+
         [Fact]
         public void AMenuLinkedBeforeIsRefreshedAtStart() {
             string game = SteamGame(RegisterSteam()), menu = Path.Combine(game, "cstrike", "resource", "GameMenu.res");
