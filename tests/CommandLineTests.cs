@@ -73,8 +73,7 @@ namespace Elderio.Tests {
             Assert.Equal(0, Run(install, "--install-browser"));
             StartGame();
             Assert.Equal(3, Run(install, "--remove-game"));
-            RunningGame.Kill();
-            RunningGame.WaitForExit();
+            StopGame();
             Assert.Equal(0, Run(install, "--remove-game"));
             Assert.False(Directory.Exists(Path.Combine(install, "Game")));
             Assert.False(File.Exists(Path.Combine(install, "game-install.json")));
@@ -90,8 +89,7 @@ namespace Elderio.Tests {
             NetworkMenu.Install(game, new Server[0]);
             StartGame();
             Assert.Equal(1, Run(install, "--restore-menu"));
-            RunningGame.Kill();
-            RunningGame.WaitForExit();
+            StopGame();
             Assert.Equal(0, Run(install, "--restore-menu"));
             Assert.Equal("original", File.ReadAllText(menu));
             Assert.False(NetworkMenu.IsInstalled(game));

@@ -21,7 +21,7 @@ namespace Elderio.Tests {
         protected static readonly string Stubs = FindStubs(AppDomain.CurrentDomain.BaseDirectory);
         private readonly string root = Path.Combine(Path.GetTempPath(), "elderio-test-" + Guid.NewGuid().ToString("N"));
         private int folders;
-        protected Process RunningGame;
+        private Process runningGame;
         private FeedServer feed;
 
         /// <summary>Each test starts with no Steam registered.</summary>
@@ -97,8 +97,12 @@ namespace Elderio.Tests {
         protected void StartGame() {
             string hlPath = Path.Combine(Temp(), "hl");
             File.Copy("/bin/sleep", hlPath);
-            RunningGame = Process.Start(new ProcessStartInfo(hlPath, "120") { UseShellExecute = false });
+            runningGame = Process.Start(new ProcessStartInfo(hlPath, "120") { UseShellExecute = false });
             Until(GameClient.IsRunning);
+        }
+
+        protected void StopGame() {
+            if (runningGame != null && !runningGame.HasExited) { runningGame.Kill(); runningGame.WaitForExit(); }
         }
 
         protected static void Until(Func<bool> done, int seconds = 20) {
@@ -110,9 +114,9 @@ namespace Elderio.Tests {
             }
         }
 
-        internal static Launcher OpenWindow(bool installGame = false) {
+        internal static Launcher OpenWindow() {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var launcher = new Launcher(installGame);
+            var launcher = new Launcher(false);
             launcher.Show();
             // The first read of the feed has ended once the status shows its outcome.
             Until(() => Find<Label>(launcher, label => label.Text == "تعذّر تحميل القائمة" || label.Text == "لا توجد نتائج" ||
@@ -132,9 +136,9 @@ namespace Elderio.Tests {
             return null;
         }
 
-        public virtual void Dispose() {
+        public void Dispose() {
             if (feed != null) { feed.Dispose(); }
-            if (RunningGame != null && !RunningGame.HasExited) { RunningGame.Kill(); RunningGame.WaitForExit(); }
+            StopGame();
             ForgetSteam();
             if (Directory.Exists(root)) { Directory.Delete(root, true); }
         }

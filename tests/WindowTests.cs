@@ -71,7 +71,7 @@ namespace Elderio.Tests {
         }
 
         [Fact]
-        public void PagingFollowsTheReplysPageAndPages() {
+        public void PagingFollowsThePageAndPagesOfTheReply() {
             FeedServer feed = Serve(query => FeedServer.Catalogue(int.Parse(query["page"]), 3, Online("203.0.113." + query["page"])));
             using (Launcher launcher = OpenWindow()) {
                 Button previous = Find<Button>(launcher, "السابق"), next = Find<Button>(launcher, "التالي");
