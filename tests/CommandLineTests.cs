@@ -48,7 +48,7 @@ namespace Elderio.Tests {
             Assert.Equal(File.ReadAllText(Path.Combine(Stubs, "ElderioBrowser.dll")), File.ReadAllText(Path.Combine(servers, "ServerBrowser.dll")));
             Assert.Equal(original, File.ReadAllText(Path.Combine(servers, "ServerBrowser.elderio-original.dll")));
             Assert.True(File.Exists(Path.Combine(install, "native-browser.json")));
-            string menu = File.ReadAllText(Path.Combine(install, "Game", "cstrike", "resource", "GameMenu.res"));
+            string menu = File.ReadAllText(Menu(Path.Combine(install, "Game")));
             Assert.Contains("OpenServerBrowser", menu);
             Assert.DoesNotContain("engine connect", menu);
 
@@ -83,7 +83,7 @@ namespace Elderio.Tests {
         [Fact]
         public void RestoreMenuPutsTheOriginalBackAndFailsWhileTheGameRuns() {
             string install = InstallFolder(false), game = SteamGame(RegisterSteam());
-            string menu = Path.Combine(game, "cstrike", "resource", "GameMenu.res");
+            string menu = Menu(game);
             Directory.CreateDirectory(Path.GetDirectoryName(menu));
             File.WriteAllText(menu, "original");
             NetworkMenu.Install(game, new Server[0]);
@@ -101,7 +101,7 @@ namespace Elderio.Tests {
             FeedServer feed = Serve(query => FeedServer.Catalogue(1, 1, Online("203.0.113.1", true)));
             Assert.Equal(0, Run(InstallFolder(false), "--play"));
             Assert.Equal(new[] { "/?view=api&page=1&q=&boosted=1" }, feed.Requests);
-            Assert.Contains("engine connect 203.0.113.1:27015", File.ReadAllText(Path.Combine(SteamGame(steam), "cstrike", "resource", "GameMenu.res")));
+            Assert.Contains("engine connect 203.0.113.1:27015", File.ReadAllText(Menu(SteamGame(steam))));
             Assert.Equal("steam.exe -applaunch 10", LogLine(SteamLog(steam)));
         }
 

@@ -62,6 +62,8 @@ namespace Elderio.Tests {
 
         protected static string SteamGame(string steam) { return Path.Combine(steam, "steamapps", "common", "cs16"); }
 
+        protected static string Menu(string game) { return Path.Combine(game, "cstrike", "resource", "GameMenu.res"); }
+
         protected static string SteamLog(string steam) { return Path.Combine(steam, "steam.log"); }
 
         /// <summary>An install folder as the Game Setup lays it out: the built exe and, if asked, the Internet component.</summary>

@@ -7,8 +7,6 @@ using Xunit;
 namespace Elderio.Tests {
     /// <summary>The rules that the jobs rest on, called in-process.</summary>
     public class RuleTests : Harness {
-        private static string Menu(string game) { return Path.Combine(game, "cstrike", "resource", "GameMenu.res"); }
-
         [Fact]
         public void ServerAddressIsCanonicalIPv4WithAPortInRange() {
             Assert.Equal("203.0.113.5:65535", new Server { ip = "203.0.113.5", port = 65535 }.Address);

@@ -121,7 +121,7 @@ namespace Elderio.Tests {
 
         [Fact]
         public void RestoreKeepsAMenuChangedByHandAndSaysSo() {
-            string game = SteamGame(RegisterSteam()), menu = Path.Combine(game, "cstrike", "resource", "GameMenu.res");
+            string game = SteamGame(RegisterSteam()), menu = Menu(game);
             Directory.CreateDirectory(Path.GetDirectoryName(menu));
             File.WriteAllText(menu, "original");
             NetworkMenu.Install(game, new Server[0]);
@@ -139,7 +139,7 @@ namespace Elderio.Tests {
 
         [Fact]
         public void AMenuLinkedBeforeIsRefreshedAtStart() {
-            string game = SteamGame(RegisterSteam()), menu = Path.Combine(game, "cstrike", "resource", "GameMenu.res");
+            string game = SteamGame(RegisterSteam()), menu = Menu(game);
             NetworkMenu.Install(game, new Server[0]);
             FeedServer feed = Serve(query => query["boosted"] == "1" ? FeedServer.Catalogue(1, 1, Online("203.0.113.1", true)) : FeedServer.Catalogue(1, 1));
             using (Launcher launcher = OpenWindow()) {
