@@ -80,6 +80,7 @@ namespace Elderio
             string nativeHash = Hash(replacement);
             string installedHash = Hash(browser);
             BrowserState state = null;
+            bool copied = false;
             if (File.Exists(record))
             {
                 state = Json().Deserialize<BrowserState>(File.ReadAllText(record));
@@ -113,6 +114,7 @@ namespace Elderio
                     if (installedHash != expected || !Supported(browser)) throw new InvalidDataException("This Counter-Strike build does not support the verified Elderio Internet integration.");
                     // Copying without overwrite means an existing backup is never replaced.
                     File.Copy(browser, backup, false);
+                    copied = true;
                 }
                 state = new BrowserState { version = 1, original = Hash(backup), native = installedHash };
             }
@@ -124,7 +126,7 @@ namespace Elderio
                 if (File.Exists(item)) throw new InvalidDataException("A pending browser update was preserved.");
             }
             string oldNative = state.native;
-            bool replaced = false;
+            bool replaced = false, committed = false;
             try
             {
                 File.Copy(replacement, pending, false);
@@ -139,15 +141,20 @@ namespace Elderio
                 replaced = true;
                 if (File.Exists(record)) File.Replace(stateNew, record, null, true);
                 else File.Move(stateNew, record);
+                committed = true;
                 File.Delete(previous);
             }
             catch
             {
                 state.native = oldNative;
-                // Rolls back only when the browser still holds the verified new copy and the
-                // displaced file still hashes to what was installed; otherwise the displaced file
-                // is left in place, and the next run stops at the leftover check.
-                if (replaced && File.Exists(previous) && Hash(browser) == nativeHash && Hash(previous) == installedHash) File.Replace(previous, browser, null, true);
+                // Rolls back only when the record still names the displaced browser, the browser
+                // still holds the verified new copy and the displaced file still hashes to what was
+                // installed; otherwise the displaced file is left in place, and the next run stops
+                // at the leftover check.
+                if (replaced && !committed && File.Exists(previous) && Hash(browser) == nativeHash && Hash(previous) == installedHash) File.Replace(previous, browser, null, true);
+                // A backup made by this run goes again while the browser is still the original and
+                // no record names it, so that the next run starts over.
+                if (copied && !committed && Hash(browser) == installedHash) File.Delete(backup);
                 throw;
             }
             finally

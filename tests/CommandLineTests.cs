@@ -44,6 +44,10 @@ namespace Elderio.Tests {
         public void InstallBrowserSwapsTheBrowserInAndWritesTheLiveMenu() {
             string install = ImportedGame(true), servers = Path.Combine(install, "Game", "platform", "servers");
             string original = File.ReadAllText(Path.Combine(servers, "ServerBrowser.dll"));
+            // A swap that fails on the first install leaves no backup that blocks the next one.
+            Directory.CreateDirectory(Path.Combine(servers, "ServerBrowser.dll.elderio-previous"));
+            Assert.Equal(3, Run(install, "--install-browser"));
+            Directory.Delete(Path.Combine(servers, "ServerBrowser.dll.elderio-previous"));
             Assert.Equal(0, Run(install, "--install-browser"));
             Assert.Equal(File.ReadAllText(Path.Combine(Stubs, "ElderioBrowser.dll")), File.ReadAllText(Path.Combine(servers, "ServerBrowser.dll")));
             Assert.Equal(original, File.ReadAllText(Path.Combine(servers, "ServerBrowser.elderio-original.dll")));
