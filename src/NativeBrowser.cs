@@ -147,10 +147,10 @@ namespace Elderio
             catch
             {
                 state.native = oldNative;
-                // Rolls back only when the record still names the displaced browser, the browser
-                // still holds the verified new copy and the displaced file still hashes to what was
-                // installed; otherwise the displaced file is left in place, and the next run stops
-                // at the leftover check.
+                // Rolls back only before the new record is in place, while the browser still holds
+                // the verified new copy and the displaced file still hashes to what was installed;
+                // otherwise the displaced file is left in place, and the next run stops at the
+                // leftover check.
                 if (replaced && !committed && File.Exists(previous) && Hash(browser) == nativeHash && Hash(previous) == installedHash) File.Replace(previous, browser, null, true);
                 // A backup made by this run goes again while the browser is still the original and
                 // no record names it, so that the next run starts over.
